@@ -114,7 +114,7 @@ namespace Megabonk.Meta
                         // and access staying as they are.
                         var mPostfix = new HarmonyMethod(typeof(MetaProgressionPlugin).GetMethod(nameof(PlayerStatsNew_Ctor_Postfix),
                             BindingFlags.Static | BindingFlags.NonPublic));
-                        _h.Patch(ctor, null, mPostfix, null, null, null);
+                        _h.Patch(ctor, null, mPostfix, null, null);
                         Log.LogMessage("[Meta] Patched PlayerStatsNew constructor");
                     }
                 }
@@ -135,7 +135,7 @@ namespace Megabonk.Meta
                 {
                     var mPostfix = new HarmonyMethod(typeof(MetaProgressionPlugin).GetMethod(nameof(PlayerStatsNew_UpdateStat_Postfix),
                         BindingFlags.Static | BindingFlags.NonPublic));
-                    _h.Patch(MI_PlayerStatsNew_UpdateStat, null, mPostfix, null, null, null);
+                    _h.Patch(MI_PlayerStatsNew_UpdateStat, null, mPostfix, null, null);
                     Log.LogMessage("[Meta] Successfully patched PlayerStatsNew.UpdateStat");
                 }
                 catch (Exception ex)

@@ -23,7 +23,7 @@ namespace UnityEngine
 
     public sealed class GameObject : Object
     {
-        // The stand-in finds objects by nothing, so the name is not kept.
+        // Nothing in the stand-in looks an object up by its name, so the name is not kept.
         public GameObject(string name) { }
 
         public T AddComponent<T>() where T : MonoBehaviour, new()

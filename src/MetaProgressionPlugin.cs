@@ -384,14 +384,13 @@ namespace Megabonk.Meta
         static long SumSpent(int p0, double k, int L)
         {
             if (L <= 0) return 0;
-            // With a growth factor of exactly 1 every level costs p0 and the closed form would
-            // divide by zero, so the sum is just p0*L.
+            // With a growth factor of exactly 1 every level costs p0, so the sum is just p0*L.
             if (k == 1d) return (long)p0 * L;
-            // Closed form of the prices PriceNext charges for levels 0..L-1, summed before any
-            // rounding. For example, p0=10, k=1.35, L=2 gives 10*(1.8225-1)/0.35 = 23.5, rounded
-            // up to 24, which equals the two prices 10 + 14.
-            double s = p0 * (Math.Pow(k, L) - 1d) / (k - 1d);
-            return (long)Math.Ceiling(s);
+            // Sum of the prices PriceNext charges for levels 0..L-1, each rounded up as it is
+            // charged. For example, p0=10, k=1.35, L=3 gives 10 + 14 + 19 = 43.
+            long s = 0;
+            for (int i = 0; i < L; i++) s += Math.Max(1, (int)Math.Ceiling(p0 * Math.Pow(k, i)));
+            return s;
         }
         #endregion
 

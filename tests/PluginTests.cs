@@ -133,6 +133,7 @@ namespace MetaProgression.Tests
             Fresh(100);
             Buy(Speed);
             Buy(Speed);
+            Buy(Speed);
             Engine.Click(300, 269);
             Assert.Equal("{\"silver\":100}", Saved);
             Assert.Contains("SpeedLevel = 0", Cfg);

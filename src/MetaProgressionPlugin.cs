@@ -40,7 +40,7 @@ namespace Megabonk.Meta
         #endregion
 
         internal static ManualLogSource Log;
-        internal Harmony _h;
+        internal Harmony _harmony;
 
         #region Config
         private static ConfigEntry<int> LvlSpeed, LvlLuck, LvlXp, LvlMagnet;
@@ -85,7 +85,7 @@ namespace Megabonk.Meta
 
             Language = Config.Bind("UI", "Language", "en", "Language (en/ru)");
 
-            _h = new Harmony("mb.meta.menu.silver.runtime");
+            _harmony = new Harmony("mb.meta.menu.silver.runtime");
 
             // Resolve game assembly
             TryResolveGameAssembly();
@@ -114,7 +114,7 @@ namespace Megabonk.Meta
                         // and access staying as they are.
                         var mPostfix = new HarmonyMethod(typeof(MetaProgressionPlugin).GetMethod(nameof(PlayerStatsNew_Ctor_Postfix),
                             BindingFlags.Static | BindingFlags.NonPublic));
-                        _h.Patch(ctor, null, mPostfix, null, null);
+                        _harmony.Patch(ctor, null, mPostfix, null, null);
                         Log.LogMessage("[Meta] Patched PlayerStatsNew constructor");
                     }
                 }
@@ -135,7 +135,7 @@ namespace Megabonk.Meta
                 {
                     var mPostfix = new HarmonyMethod(typeof(MetaProgressionPlugin).GetMethod(nameof(PlayerStatsNew_UpdateStat_Postfix),
                         BindingFlags.Static | BindingFlags.NonPublic));
-                    _h.Patch(MI_PlayerStatsNew_UpdateStat, null, mPostfix, null, null);
+                    _harmony.Patch(MI_PlayerStatsNew_UpdateStat, null, mPostfix, null, null);
                     Log.LogMessage("[Meta] Successfully patched PlayerStatsNew.UpdateStat");
                 }
                 catch (Exception ex)
@@ -248,7 +248,7 @@ namespace Megabonk.Meta
 
             var mPre = prefix == null ? null : new HarmonyMethod(prefix.Method);
             var mPost = postfix == null ? null : new HarmonyMethod(postfix.Method);
-            _h.Patch(method, prefix: mPre, postfix: mPost);
+            _harmony.Patch(method, prefix: mPre, postfix: mPost);
             Log.LogMessage($"[Meta] Patched: {typeName}.{methodName}");
         }
         #endregion

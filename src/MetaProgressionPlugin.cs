@@ -339,10 +339,10 @@ namespace Megabonk.Meta
         #endregion
 
         #region PRICE / BUY
-        static int PriceNext(Upgrade k)
+        static int PriceNext(Upgrade upgrade)
         {
-            int L = k switch { Upgrade.Speed => LvlSpeed.Value, Upgrade.Luck => LvlLuck.Value, Upgrade.Xp => LvlXp.Value, Upgrade.Magnet => LvlMagnet.Value, _ => 0 };
-            int p0 = k switch { Upgrade.Speed => P0_Speed.Value, Upgrade.Luck => P0_Luck.Value, Upgrade.Xp => P0_Xp.Value, Upgrade.Magnet => P0_Magnet.Value, _ => 0 };
+            int L = upgrade switch { Upgrade.Speed => LvlSpeed.Value, Upgrade.Luck => LvlLuck.Value, Upgrade.Xp => LvlXp.Value, Upgrade.Magnet => LvlMagnet.Value, _ => 0 };
+            int p0 = upgrade switch { Upgrade.Speed => P0_Speed.Value, Upgrade.Luck => P0_Luck.Value, Upgrade.Xp => P0_Xp.Value, Upgrade.Magnet => P0_Magnet.Value, _ => 0 };
             // Price grows geometrically with the current level. With p0=10 and k=1.35, level 0
             // costs 10, level 1 costs ceil(13.5)=14 and level 3 costs ceil(24.6)=25.
             double price = p0 * Math.Pow(PriceK.Value, L);
@@ -352,12 +352,12 @@ namespace Megabonk.Meta
             return Math.Max(1, (int)Math.Ceiling(price));
         }
 
-        static bool Buy(Upgrade k)
+        static bool Buy(Upgrade upgrade)
         {
-            int price = PriceNext(k);
+            int price = PriceNext(upgrade);
             if (!TrySpendSilver(price)) return false;
 
-            switch (k)
+            switch (upgrade)
             {
                 case Upgrade.Speed: LvlSpeed.Value++; break;
                 case Upgrade.Luck: LvlLuck.Value++; break;
@@ -368,11 +368,11 @@ namespace Megabonk.Meta
 
             // Bonuses are only picked up when the game runs UpdateStat again, for example when a
             // player spawns.
-            Log.LogMessage($"[Meta] Bought {k}, new level: {GetLevel(k)} (will apply on next run)");
+            Log.LogMessage($"[Meta] Bought {upgrade}, new level: {GetLevel(upgrade)} (will apply on next run)");
             return true;
         }
 
-        static int GetLevel(Upgrade k) => k switch
+        static int GetLevel(Upgrade upgrade) => upgrade switch
         {
             Upgrade.Speed => LvlSpeed.Value,
             Upgrade.Luck => LvlLuck.Value,
@@ -691,10 +691,10 @@ namespace Megabonk.Meta
                 int silver = GetSilver();
                 GUI.Label(new Rect(x, y, labelW, LINE), $"{Loc.Get("silver")}: {silver}"); y += 28f;
 
-                Row(ref y, Loc.Get("speed"), MetaProgressionPlugin.Upgrade.Speed, LvlSpeed.Value, $"+{SpeedPct.Value * 100:0.#}% {Loc.Get("per_level")}");
-                Row(ref y, Loc.Get("luck"), MetaProgressionPlugin.Upgrade.Luck, LvlLuck.Value, $"+{LuckPct.Value * 100:0.#}% {Loc.Get("per_level")}");
-                Row(ref y, Loc.Get("xp"), MetaProgressionPlugin.Upgrade.Xp, LvlXp.Value, $"+{XpPct.Value * 100:0.#}% {Loc.Get("per_level")}");
-                Row(ref y, Loc.Get("magnet"), MetaProgressionPlugin.Upgrade.Magnet, LvlMagnet.Value, $"+{MagnetAbs.Value:0.##} {Loc.Get("absolute")}");
+                Row(ref y, Loc.Get("speed"), Upgrade.Speed, LvlSpeed.Value, $"+{SpeedPct.Value * 100:0.#}% {Loc.Get("per_level")}");
+                Row(ref y, Loc.Get("luck"), Upgrade.Luck, LvlLuck.Value, $"+{LuckPct.Value * 100:0.#}% {Loc.Get("per_level")}");
+                Row(ref y, Loc.Get("xp"), Upgrade.Xp, LvlXp.Value, $"+{XpPct.Value * 100:0.#}% {Loc.Get("per_level")}");
+                Row(ref y, Loc.Get("magnet"), Upgrade.Magnet, LvlMagnet.Value, $"+{MagnetAbs.Value:0.##} {Loc.Get("absolute")}");
 
                 y += PAD;
 
@@ -717,14 +717,14 @@ namespace Megabonk.Meta
                 if (GUI.Button(rClose, Loc.Get("close"))) UiVisible = false;
             }
 
-            void Row(ref float y, string title, MetaProgressionPlugin.Upgrade k, int level, string note)
+            void Row(ref float y, string title, Upgrade upgrade, int level, string note)
             {
                 float leftX = _area.x + PAD;
                 float rowW = _area.width - 20;
 
                 GUI.Label(new Rect(leftX, y, COL_L_LABEL, LINE), $"{title}: {Loc.Get("level")} {level} ({note})");
 
-                int price = PriceNext(k);
+                int price = PriceNext(upgrade);
                 int silver = GetSilver();
                 bool canAfford = silver >= price;
 
@@ -734,7 +734,7 @@ namespace Megabonk.Meta
 
                 // Raised by 2 pixels to line up the taller button with the label.
                 var rBuy = new Rect(leftX + rowW - COL_R_BTN, y - 2f, COL_R_BTN, BTN_H);
-                if (GUI.Button(rBuy, $"{Loc.Get("buy")} — {price}")) Buy(k);
+                if (GUI.Button(rBuy, $"{Loc.Get("buy")} — {price}")) Buy(upgrade);
 
                 GUI.enabled = prev;
                 y += BTN_H;

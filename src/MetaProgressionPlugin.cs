@@ -234,11 +234,7 @@ namespace Megabonk.Meta
             var type = GameAsm?.GetType(typeName);
             if (type == null) { Log.LogWarning($"[Meta] Type not found: {typeName}"); return; }
 
-            MethodInfo method;
-            if (argTypes == null)
-                method = AccessTools.Method(type, methodName, null);
-            else
-                method = AccessTools.Method(type, methodName, argTypes);
+            var method = AccessTools.Method(type, methodName, argTypes);
 
             if (method == null)
             {
